@@ -1,6 +1,6 @@
 namespace Google.Play.Games.PackageManager.Exe.Impl.DownloadCommand;
 
-using Google.Play.Games.PackageManager.Exe.Ipc.DownloadStatusState.Types;
+using static Google.Play.Games.PackageManager.Exe.Ipc.DownloadStatusState.Types;
 using System.Net;
 
 /// <summary>

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Manifests;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.Logging;
 using Google.Play.Games.PackageManager.Exe.Api.InstallFiles;
@@ -61,10 +60,7 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.InstallFiles
         bool enableIntegrityCheck,
         CancellationToken cancellationToken = default)
     {
-      // The cast assumes the tracker is currently in the install-files state. Any other state
-      // throws InvalidCastException.
-      IInstallFilesStateTracker installFilesStateTracker =
-          (IInstallFilesStateTracker) _stateTracker.TrackingState;
+      IInstallFilesStateTracker installFilesStateTracker = _stateTracker.CreateInstallFilesStateTracker();
 
       cancellationToken.ThrowIfCancellationRequested();
 
@@ -74,19 +70,25 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.InstallFiles
       
       var operations = BuildOperationList(libraryRoot, packageName, version, downloadConfig);
 
+      // Verifies the operations against the manifests when asked and makes the patched files that
+      // the commit moves in, before anything is committed.
+      await _installationPreparer.PrepareAllAsync(operations, packageName, version, manifestSignature, libraryRoot,
+          enableIntegrityCheck, cancellationToken);
+
       cancellationToken.ThrowIfCancellationRequested();
 
-      // This value is computed before any files change, but the shown code never uses it
-      // afterwards.
-      Google.Play.Games.PackageManager.Exe.Ipc.InstallFilesStatusState.Types.FinalizeStatus finalizeStatus = GetFinalizeStatus(downloadConfig.InstallOperations,
+      // This value is computed before any files change and reported once the install completes.
+      Google.Play.Games.PackageManager.Exe.Ipc.InstallFilesStatusState.Types.FinalizeStatus finalizeStatus = GetFinalizeStatus(downloadConfig.LifecycleOperations?.InstallOperations,
           packageName);
 
       // The registry subkey is created before any file is moved, so it exists even if the commit
       // later fails.
-      await _installationPreparer.CreateSingleInstallSubKeyAsync(gameTitle, installationSize, iconPath).ConfigureAwait(false);
+      string installRoot = PathHelpers.GetInstallRoot(libraryRoot, packageName);
+      _registryOperations.CreateAddRemoveProgramEntry(_fileSystem, packageName, gameTitle, iconPath,
+          Path.Combine(_parsedArgs.BssPath, "Service.exe"), version, installRoot, installationSize);
 
       // Create the extraction folder if it doesn't exist
-      _fileSystem.Directory.CreateDirectory(PathHelpers.GetExtractionFolder(libraryRoot, packageName, version));
+      _fileSystem.Directory.CreateDirectory(PathHelpers.GetExtractedPath(libraryRoot, packageName, version));
 
       await CommitOperationsAsync(operations, libraryRoot, packageName, version, cancellationToken);
 
@@ -95,18 +97,17 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.InstallFiles
       await InstallOtherFilesAsync(libraryRoot, packageName, version, manifestSignature, cancellationToken);
 
       cancellationToken.ThrowIfCancellationRequested();
-      // Completion with exit code 0 is reported only after every earlier step succeeds. Any
-      // exception skips this report.
-      await installFilesStateTracker.UpdateAsync(stateBuilder =>
-      {
-        stateBuilder.Complete =
-            new CompleteState
-            {
-                ExitCode = 0
-            };
-        return stateBuilder;
-      }
-      ).ConfigureAwait(false);
+      // The install state is reported only after every earlier step succeeds. Any exception skips
+      // this report.
+      installFilesStateTracker.SetInstallState(
+          Path.Combine(PathHelpers.GetInstallBasePath(libraryRoot, packageName),
+              PathHelpers.ToNativePath(downloadConfig.LauncherPath)),
+          installRoot,
+          PathHelpers.GetWpkManifestPath(libraryRoot, packageName),
+          PathHelpers.GetWpkManifestSignaturePath(libraryRoot, packageName),
+          downloadConfig.LauncherArguments.ToArray(),
+          version,
+          finalizeStatus);
     }
 
     private List<FileOperation> BuildOperationList(

@@ -1,6 +1,6 @@
 namespace Google.Play.Games.PackageManager.Exe.Impl.Shared;
 
-using Google.Play.Games.PackageManager.Exe.Ipc.DownloadStatusState.Types;
+using static Google.Play.Games.PackageManager.Exe.Ipc.DownloadStatusState.Types;
 
 /// <summary>
 /// Publishes download status, progress value and mode for one download.

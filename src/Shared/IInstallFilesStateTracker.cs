@@ -1,6 +1,6 @@
 namespace Google.Play.Games.PackageManager.Exe.Impl.Shared;
 
-using Google.Play.Games.PackageManager.Exe.Ipc.InstallFilesStatusState.Types;
+using static Google.Play.Games.PackageManager.Exe.Ipc.InstallFilesStatusState.Types;
 
 /// <summary>
 /// Records where the installed package lives and how to launch it, together with its finalize

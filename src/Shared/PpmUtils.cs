@@ -6,10 +6,14 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.Shared
     {
         /// <summary>
         /// True only when the current token holds the Administrator role; under UAC, a non-elevated
-        /// admin returns false.
+        /// admin returns false. Off Windows, true for a privileged (root) process.
         /// </summary>
         public static bool IsAdmin()
         {
+            if (!System.OperatingSystem.IsWindows())
+            {
+                return System.Environment.IsPrivilegedProcess;
+            }
             return new WindowsPrincipal(WindowsIdentity.GetCurrent())
                 .IsInRole(WindowsBuiltInRole.Administrator);
         }
