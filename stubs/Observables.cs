@@ -57,16 +57,14 @@ namespace Google.Play.Games.Observables
             var channel = Channel.CreateUnbounded<T>();
             lock (_lock)
             {
-                if (_unobserved?.Count > 0)
-                {
-                    while (_unobserved.Count > 0)
-                    {
-                        channel.Writer.TryWrite(_unobserved.Dequeue());
-                    }
-                }
-                else
+                // Each state published so far when they were kept, else the current one.
+                if (_unobserved == null)
                 {
                     channel.Writer.TryWrite(_state.Clone());
+                }
+                while (_unobserved?.Count > 0)
+                {
+                    channel.Writer.TryWrite(_unobserved.Dequeue());
                 }
                 _observers.Add(channel);
             }

@@ -93,14 +93,14 @@ namespace Google.Play.Games.PackageManager.Exe.Api.InstallFiles
     {
         public enum ManifestSource { Installed, Target }
 
-        public ManifestSource Source { get; } = source;
+        public ManifestSource Side { get; } = source;
         public string RelativePath { get; } = relativePath;
 
         public override PpmCommandError Serialize() => new()
         {
             InstallationIntegrityCheckError = new InstallationIntegrityCheckError
             {
-                Source = Source == ManifestSource.Installed
+                Source = Side == ManifestSource.Installed
                     ? InstallationIntegrityCheckError.Types.ManifestSource.Installed
                     : InstallationIntegrityCheckError.Types.ManifestSource.Target,
                 RelativePath = RelativePath,

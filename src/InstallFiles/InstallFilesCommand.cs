@@ -298,7 +298,8 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.InstallFiles
       {
         // When the game folder does not exist yet, the whole extracted tree is moved in one step
         // and the operation list is never applied. Delete, patch and move entries from a delta
-        // config are therefore ignored on a fresh install.
+        // config are therefore ignored on a fresh install. The move needs the install root to exist.
+        _fileSystem.Directory.CreateDirectory(PathHelpers.GetInstallRoot(libraryRoot, packageName));
         _fileSystem.Directory.Move(extractedBasePath, installPath);
         return;
       }
