@@ -195,3 +195,22 @@ public sealed class WpkServer : IDisposable
 
     public void Dispose() => _listener.Close();
 }
+
+public static class Installed
+{
+    /// <summary>
+    /// Installs pkg by hand: its base files, config, manifest (listing them all) and a signature.
+    /// </summary>
+    public static void Package(Library library, Google.Play.Pcnative.Packaging.Format.Protos.ManagedInstallDownloadConfig config,
+        params (string RelativePath, string Content)[] baseFiles)
+    {
+        foreach (var (relativePath, content) in baseFiles)
+        {
+            library.Write($"games/pkg/base/{relativePath}", content);
+        }
+        library.Write("games/pkg/ManagedInstallDownloadConfig.pb", config);
+        var listed = baseFiles.Select(f => $"base/{f.RelativePath}").Append("ManagedInstallDownloadConfig.pb").ToArray();
+        library.Write("games/pkg/WpkManifest.pb", Wpk.Manifest(library.PathOf("games", "pkg"), listed));
+        library.Write("games/pkg/WpkManifest.pb.sig", new byte[] { 1, 2, 3 });
+    }
+}
