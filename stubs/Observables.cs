@@ -2,7 +2,6 @@
 // be had here: a proto state that publishes each change to its observers.
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Channels;
 using Google.Protobuf;
@@ -52,7 +51,7 @@ namespace Google.Play.Games.Observables
             }
         }
 
-        public async IAsyncEnumerable<T> ObserveAsync([EnumeratorCancellation] CancellationToken stopToken)
+        public IAsyncEnumerable<T> ObserveAsync(CancellationToken stopToken)
         {
             var channel = Channel.CreateUnbounded<T>();
             lock (_lock)
@@ -68,7 +67,7 @@ namespace Google.Play.Games.Observables
                 }
                 _observers.Add(channel);
             }
-            using var stop = stopToken.Register(() =>
+            stopToken.Register(() =>
             {
                 lock (_lock)
                 {
@@ -76,10 +75,7 @@ namespace Google.Play.Games.Observables
                     channel.Writer.TryComplete();
                 }
             });
-            await foreach (T state in channel.Reader.ReadAllAsync())
-            {
-                yield return state;
-            }
+            return channel.Reader.ReadAllAsync();
         }
 
         private void Publish()

@@ -20,10 +20,11 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.Shared
             where TState : class, IMessage<TState>
         {
             _stateCts = new CancellationTokenSource();
-            CancellationToken stopToken = _stateCts.Token;
+            // Observed before the tracker is handed out, so no state it sets is missed.
+            var states = observable.ObserveAsync(_stateCts.Token);
             return Task.Run(async () =>
             {
-                await foreach (TState state in observable.ObserveAsync(stopToken))
+                await foreach (TState state in states)
                 {
                     await SendStateToBssAsync(state, ipcMethod, _gracefulShutdownToken.Token);
                 }
