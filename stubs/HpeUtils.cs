@@ -94,10 +94,6 @@ namespace Google.Hpe.Utils
 
         public static string SizeSuffix(long value)
         {
-            if (value < 0)
-            {
-                return "-" + SizeSuffix(-value);
-            }
             int magnitude = 0;
             decimal size = value;
             while (size >= 1024 && magnitude < Suffixes.Length - 1)

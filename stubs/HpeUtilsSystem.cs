@@ -169,18 +169,11 @@ namespace Google.Hpe.Utils
     }
 
     /// <summary>
-    /// Plain stand-in for a Windows job object: it only records its parent.
+    /// Plain stand-in for a Windows job object: it holds no processes.
     /// </summary>
     public sealed class JobObject : IJobObject
     {
-        public JobObject(IJobObject parent = null)
-        {
-            Parent = parent;
-        }
-
-        public IJobObject Parent { get; }
-
-        public IJobObject CreateChildObject() => new JobObject(this);
+        public IJobObject CreateChildObject() => new JobObject();
     }
 
     public interface IProcessWrapper

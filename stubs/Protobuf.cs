@@ -82,11 +82,6 @@ namespace Google.Protobuf
             return output.ToArray();
         }
 
-        public static void WriteTo(this IMessage message, Stream output)
-        {
-            output.Write(message.ToByteArray());
-        }
-
         public static void WriteDelimitedTo(this IMessage message, Stream output)
         {
             byte[] data = message.ToByteArray();
@@ -216,8 +211,6 @@ namespace Google.Protobuf
             throw new InvalidProtocolBufferException("Malformed varint.");
         }
 
-        public ulong ReadUInt64() => ReadRawVarint();
-
         public uint ReadUInt32() => (uint)ReadRawVarint();
 
         public int ReadInt32() => (int)ReadRawVarint();
@@ -229,8 +222,6 @@ namespace Google.Protobuf
         public int ReadEnum() => (int)ReadRawVarint();
 
         public uint ReadFixed32() => System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(ReadRaw(4));
-
-        public ulong ReadFixed64() => System.Buffers.Binary.BinaryPrimitives.ReadUInt64LittleEndian(ReadRaw(8));
 
         public byte[] ReadBytes() => ReadRaw(checked((int)ReadRawVarint())).ToArray();
 
