@@ -45,7 +45,8 @@ namespace Google.Play.Games.PackageManager.Exe.Impl
             });
 
             using var pipe = new NamedPipeClientStream(".", parsedArgs.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
-            using var receiveTimeout = new CancellationTokenSource(parsedArgs.PpmCommandReceiveTimeout);
+            using var receiveTimeout = CancellationTokenSource.CreateLinkedTokenSource(shutdownSource.Token);
+            receiveTimeout.CancelAfter(parsedArgs.PpmCommandReceiveTimeout);
             var commandReceived = new TaskCompletionSource<PpmCommand>(TaskCreationOptions.RunContinuationsAsynchronously);
             var commandAnswered = new TaskCompletionSource<PpmCommandResult>(TaskCreationOptions.RunContinuationsAsynchronously);
             var dispatcher = new StreamIpcDispatcher<PackageManagerDatagram>(pipe);
@@ -64,7 +65,8 @@ namespace Google.Play.Games.PackageManager.Exe.Impl
             }
             catch (OperationCanceledException)
             {
-                _log.Error($"No command received from the BSS within {parsedArgs.PpmCommandReceiveTimeout}.");
+                _log.Error($"No command received from the BSS within {parsedArgs.PpmCommandReceiveTimeout} ",
+                    "or before shutdown.");
                 return 1;
             }
 
