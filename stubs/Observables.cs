@@ -11,7 +11,8 @@ namespace Google.Play.Games.Observables
     public interface IAsyncObservable<T>
     {
         /// <summary>
-        /// The states published from now on, in order; once <paramref name="stopToken" /> is
+        /// Observes from this call on: the states kept while nobody observed (else the current
+        /// one), then each state published, in order; once <paramref name="stopToken" /> is
         /// cancelled, the states already published are still yielded, then the sequence ends.
         /// </summary>
         IAsyncEnumerable<T> ObserveAsync(CancellationToken stopToken);

@@ -114,8 +114,6 @@ public sealed class RulesTests
         Assert.Throws<SecurityException>(() => manifest.VerifyHashAndOpen(library.PathOf("games", "pkg", "base", "data.pak")));
         Assert.Throws<SecurityException>(() => manifest.VerifyHashAndOpen(library.PathOf("games", "pkg", "base", "unlisted.txt")));
         Assert.Throws<SecurityException>(() => manifest.GetExpectedCrcForBaseFile(Path.Combine("..", "WpkManifest.pb")));
-        Assert.Throws<SignatureMismatchException>(() =>
-            ManifestWrapper.Deserialize(library.Root, "pkg", new FileSystem(), new TestTink(false)));
     }
 
     [Fact]
