@@ -14,6 +14,7 @@ using Google.Play.Games.PackageManager.Exe.Impl.Shared;
 using Google.Play.Games.PackageManager.Exe.Impl.UninstallCommand;
 using Google.Play.Games.PackageManager.Exe.Ipc;
 using Google.Play.Pcnative.Packaging.Format.Protos;
+using Google.Protobuf;
 using Xunit;
 
 namespace Ppm.Tests;
@@ -90,6 +91,25 @@ public sealed class LifecycleTests : IDisposable
         Assert.Equal(1, RegistryValue(AppliedOperationsKey, "setup"));
         var last = bss.Sent.OfType<FinalizeStatusState>().Last();
         Assert.Equal((3, 3), (last.CompletedOperations, last.TotalOperations));
+    }
+
+    [Fact]
+    public async Task FinalizeRecordsAnOperationOfNoKnownKindWithoutRunningIt()
+    {
+        // A kind this version does not know is dropped when the config is read, leaving no kind.
+        var operation = InstallOperation.Parser.ParseFrom(
+            new InstallOperation { OperationIdentifier = "future" }.ToByteArray().Concat(new byte[] { 0x4A, 0x00 }).ToArray());
+        Installed.Package(_library, new ManagedInstallDownloadConfig
+        {
+            LifecycleOperations = new() { InstallOperations = { operation } },
+        });
+
+        await new FinalizeInstallationCommand(new FileSystem(), _library.Registry, ProcessLauncher(), _library.StateTracker, new TestTink(true))
+            .FinalizeInstallationAsync(_library.Root, "pkg");
+
+        Assert.Equal(InstallOperation.OperationOneofCase.None, operation.OperationCase);
+        Assert.Equal(1, RegistryValue(AppliedOperationsKey, "future"));
+        Assert.Equal(1, (await _library.StatesAsync<FinalizeStatusState>()).Last().CompletedOperations);
     }
 
     [Fact]
