@@ -130,10 +130,11 @@ public static class Wpk
 public sealed class WpkServer : IDisposable
 {
     private readonly HttpListener _listener = new();
+    private readonly byte[] _content;
 
     public WpkServer(byte[] content)
     {
-        Content = content;
+        _content = content;
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -145,7 +146,6 @@ public sealed class WpkServer : IDisposable
     }
 
     public Uri Url { get; }
-    public byte[] Content { get; }
     public HttpStatusCode? ForcedStatus { get; set; }
     public bool SendLength { get; set; } = true;
     public int Requests => _requests;
@@ -171,7 +171,7 @@ public sealed class WpkServer : IDisposable
             response.StatusCode = (int)(ForcedStatus ?? (range == null ? HttpStatusCode.OK : HttpStatusCode.PartialContent));
             if (response.StatusCode == 206)
             {
-                response.Headers["Content-Range"] = $"bytes {start}-{Content.Length - 1}/{Content.Length}";
+                response.Headers["Content-Range"] = $"bytes {start}-{_content.Length - 1}/{_content.Length}";
             }
             else
             {
@@ -181,13 +181,13 @@ public sealed class WpkServer : IDisposable
             {
                 if (SendLength)
                 {
-                    response.ContentLength64 = Content.Length - start;
+                    response.ContentLength64 = _content.Length - start;
                 }
                 else
                 {
                     response.SendChunked = true;
                 }
-                await response.OutputStream.WriteAsync(Content.AsMemory(start));
+                await response.OutputStream.WriteAsync(_content.AsMemory(start));
             }
             response.Close();
         }

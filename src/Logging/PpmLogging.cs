@@ -9,12 +9,11 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.Logging
     /// </summary>
     public static class PpmLogging
     {
-        public static string Initialize(string logPath)
+        public static void Initialize(string logPath)
         {
             Directory.CreateDirectory(logPath);
             Logger.LogFilePath = Path.Combine(logPath,
                 $"ppm-{DateTime.Now:yyyyMMdd-HHmmss}-{Environment.ProcessId}.log");
-            return Logger.LogFilePath;
         }
     }
 }
