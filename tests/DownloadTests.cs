@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Abstractions;
+using System.IO.Pipes;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -122,9 +123,19 @@ public sealed class DownloadTests : IDisposable
     public async Task StreamIsUnpackedAsItIsRead()
     {
         var tracker = new ProgressTracker(new StopwatchTimer(), _library.StateTracker);
+        using var pipe = new AnonymousPipeServerStream(PipeDirection.Out);
+        using var input = new AnonymousPipeClientStream(PipeDirection.In, pipe.ClientSafePipeHandle);
+        var writing = Task.Run(() =>
+        {
+            using (pipe)
+            {
+                Wpk.Zip(pipe, ("base/game.exe", Wpk.Bytes("game")), ("base/data/level.pak", Wpk.Bytes("level data")));
+            }
+        });
 
-        await new Decompressor(new FileSystem()).StreamDecompressWpkAsync(new MemoryStream(Package),
+        await new Decompressor(new FileSystem()).StreamDecompressWpkAsync(input,
             _library.PathOf("out"), tracker, totalUncompressedSize: 14);
+        await writing;
 
         Assert.Equal("level data", File.ReadAllText(_library.PathOf("out", "base", "data", "level.pak")));
         Assert.Equal(Status.DecompressionComplete, (await _library.StatesAsync<DownloadStatusState>()).Last().Status);

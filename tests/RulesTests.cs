@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Abstractions;
 using System.Linq;
@@ -8,6 +9,7 @@ using System.Net.Http;
 using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
+using Google.Hpe.Utils;
 using Google.Play.Games.Ipc;
 using Google.Play.Games.PackageManager.Exe.Api;
 using Google.Play.Games.PackageManager.Exe.Api.DownloadCommand;
@@ -93,8 +95,25 @@ public sealed class RulesTests
         Assert.False(PathHelpers.IsPathUnder(root, root));
         Assert.Throws<SecurityException>(() => PathHelpers.GetInstallRoot(root, "a/b"));
         Assert.Throws<SecurityException>(() => PathHelpers.GetDownloadPath(root, "pkg", ".."));
+        Assert.Throws<SecurityException>(() => PathHelpers.GetInstallRoot(root, "."));
+        Assert.Throws<SecurityException>(() => PathHelpers.GetDownloadPath(root, "pkg", ""));
         Assert.Equal(Path.Combine("dir", "a.exe"), PathHelpers.GetRelativePathToBaseDirectory("base/dir/a.exe"));
         Assert.Throws<ArgumentException>(() => PathHelpers.GetRelativePathToBaseDirectory("other/a.exe"));
+    }
+
+    [Fact]
+    public async Task LaunchWithACancelledTokenLeavesNoProcessRunning()
+    {
+        using var library = new Library();
+        string script = library.Write("late.sh", "sleep 0.5\necho ran > \"$1\"\n");
+        string marker = library.PathOf("ran");
+        var launcher = new SimpleProcessLauncher(new FileSystem(), new JobObject(), new SimpleProcessWrapperFactory());
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            launcher.ExecuteAsync(new ProcessStartInfo(script, marker), new CancellationToken(true)));
+
+        await Task.Delay(1500);
+        Assert.False(File.Exists(marker));
     }
 
     [Fact]

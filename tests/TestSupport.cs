@@ -91,15 +91,22 @@ public static class Wpk
     public static byte[] Zip(params (string Name, byte[] Data)[] entries)
     {
         using var buffer = new MemoryStream();
-        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create))
-        {
-            foreach (var (name, data) in entries)
-            {
-                using var stream = zip.CreateEntry(name).Open();
-                stream.Write(data);
-            }
-        }
+        Zip(buffer, entries);
         return buffer.ToArray();
+    }
+
+    /// <summary>
+    /// Writes the archive to <paramref name="output" />; where it can't seek, each entry's CRC and
+    /// sizes follow its data.
+    /// </summary>
+    public static void Zip(Stream output, params (string Name, byte[] Data)[] entries)
+    {
+        using var zip = new ZipArchive(output, ZipArchiveMode.Create, leaveOpen: true);
+        foreach (var (name, data) in entries)
+        {
+            using var stream = zip.CreateEntry(name).Open();
+            stream.Write(data);
+        }
     }
 
     public static byte[] Bytes(string text) => System.Text.Encoding.UTF8.GetBytes(text);

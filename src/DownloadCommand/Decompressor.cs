@@ -163,7 +163,9 @@ public class Decompressor : IDecompressor
                         entry.Name,
                         entry.IsDirectory,
                         entry.Size,
-                        (uint)entry.Crc,
+                        // An entry whose CRC follows its data has none yet: 0 leaves the check to
+                        // the zip stream, which compares it once the entry is read.
+                        entry.HasCrc ? (uint)entry.Crc : 0,
                         zipStream,
                         destinationDirectory,
                         progressTracker,

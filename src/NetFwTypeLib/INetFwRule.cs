@@ -1,10 +1,12 @@
 namespace NetFwTypeLib {
     /// <summary>
     /// COM binding to one Windows firewall rule; only the members the rules manager sets are
-    /// declared. The GUID and DispIds must match the system type library.
+    /// declared, so calls go through IDispatch by DispId. The GUID and DispIds must match the
+    /// system type library.
     /// </summary>
     [System.Runtime.InteropServices.ComImport()]
     [System.Runtime.InteropServices.Guid("AF230D27-BABA-4E42-ACED-F524F22CFCE2")]
+    [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
     public interface INetFwRule {
         [System.Runtime.InteropServices.DispId(1)]
         string Name {
@@ -86,6 +88,7 @@ namespace NetFwTypeLib {
     /// </summary>
     [System.Runtime.InteropServices.ComImport()]
     [System.Runtime.InteropServices.Guid("9C4C6277-5027-441E-AFAE-CA1F542DA009")]
+    [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
     public interface INetFwRules {
         [System.Runtime.InteropServices.DispId(2)]
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]

@@ -36,9 +36,9 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.Shared
         private static void Validate(string name)
         {
             char[] invalidChars = new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
-            // Rejects a single name that could climb out of its parent; "." and names like "..."
+            // Rejects a name that would stand for its parent or climb out of it; names like "..."
             // still pass.
-            if (name == ".." || name.IndexOfAny(invalidChars) != -1)
+            if (name.Length == 0 || name == "." || name == ".." || name.IndexOfAny(invalidChars) != -1)
             {
                 throw new Security.SecurityException("Invalid path name: " + name);
             }

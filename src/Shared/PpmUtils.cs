@@ -14,7 +14,8 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.Shared
             {
                 return System.Environment.IsPrivilegedProcess;
             }
-            return new WindowsPrincipal(WindowsIdentity.GetCurrent())
+            using var identity = WindowsIdentity.GetCurrent();
+            return new WindowsPrincipal(identity)
                 .IsInRole(WindowsBuiltInRole.Administrator);
         }
     }

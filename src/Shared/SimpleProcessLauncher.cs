@@ -37,11 +37,14 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.Shared
 
             // Each process runs in its own child job object, which is tied to the launcher's job.
             IProcessWrapper process = _processFactory.CreateProcess(_jobObject.CreateChildObject(), startInfo);
-            // Cancellation kills the process as well as ending the wait.
-            cancellationToken.Register(() => process.Exit());
             process.Start();
+            // Cancellation kills the process as well as ending the wait; a token already cancelled
+            // kills it at once.
+            using var registration = cancellationToken.Register(() => process.Exit());
             await process.WaitForExitAsync(cancellationToken);
-            // If the token is cancelled, WaitForExitAsync throws before the exit code is read.
+            // If the token is cancelled, the call throws before the exit code is read, also when
+            // the process was killed before the wait began and the wait returns.
+            cancellationToken.ThrowIfCancellationRequested();
             return process.ExitCode;
         }
     }
