@@ -19,9 +19,12 @@ namespace Ppm.Tests;
 
 public sealed class DownloadTests : IDisposable
 {
-    private static readonly byte[] Package = Wpk.Zip(
+    private static readonly (string Name, byte[] Data)[] Entries =
+    {
         ("base/game.exe", Wpk.Bytes("game")), ("base/data/level.pak", Wpk.Bytes("level data")),
-        ("WpkManifest.pb", Array.Empty<byte>()));
+        ("WpkManifest.pb", Array.Empty<byte>()),
+    };
+    private static readonly byte[] Package = Wpk.Zip(Entries);
 
     private readonly Library _library = new();
     private readonly HttpClient _httpClient = new();
@@ -129,7 +132,7 @@ public sealed class DownloadTests : IDisposable
         {
             using (pipe)
             {
-                Wpk.Zip(pipe, ("base/game.exe", Wpk.Bytes("game")), ("base/data/level.pak", Wpk.Bytes("level data")));
+                Wpk.Zip(pipe, Entries);
             }
         });
 
