@@ -43,7 +43,7 @@ public sealed class PpmCommandCli : RootCommand {
   /// </summary>
   /// <returns>ParsedArgs.</returns>
   public ParsedArgs ParseArgs() {
-    System.CommandLine.Parsing.ParseResult result = ProcessPpmCommandLine();
+    ParseResult result = ProcessPpmCommandLine();
     string? logPath = result.GetValueForOption(_logPathOption);
     if (logPath == null) {
       // Any missing required option yields default ParsedArgs, so callers must check fields before

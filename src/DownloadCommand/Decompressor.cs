@@ -92,7 +92,7 @@ public class Decompressor : IDecompressor
         // Sums the uncompressed lengths of all entries, so progress can be reported in
         // uncompressed bytes.
         long totalUncompressedSize = archive.Entries.Sum(
-            (ZipArchiveEntry entry) => entry.Length);
+            entry => entry.Length);
         // An archive whose entries hold no bytes at all returns here, still counting as success,
         // so the archive is deleted.
         if (totalUncompressedSize == 0)
@@ -323,5 +323,5 @@ public class Decompressor : IDecompressor
         }
         return crcMatches;
     }
-};
+}
 }

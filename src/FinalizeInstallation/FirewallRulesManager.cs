@@ -54,27 +54,27 @@ public class FirewallRulesManager
 
     private void AddFirewallRule(string ruleName, string executablePath)
     {
-        NetFwTypeLib.INetFwPolicy2 firewallPolicy = null;
-        NetFwTypeLib.INetFwRule firewallRule = null;
+        INetFwPolicy2 firewallPolicy = null;
+        INetFwRule firewallRule = null;
         try
         {
             // Created by ProgID at run time; the COM objects are released in the finally block
             // even when Add throws.
             var policyType = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
-            firewallPolicy = (NetFwTypeLib.INetFwPolicy2)Activator.CreateInstance(
+            firewallPolicy = (INetFwPolicy2)Activator.CreateInstance(
                 policyType);
 
             var ruleType = Type.GetTypeFromProgID("HNetCfg.FwRule");
-            firewallRule = (NetFwTypeLib.INetFwRule)Activator.CreateInstance(ruleType);
+            firewallRule = (INetFwRule)Activator.CreateInstance(ruleType);
 
             firewallRule.Name = ruleName;
             firewallRule.ApplicationName = executablePath;
-            firewallRule.Protocol = (int)NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP;
-            firewallRule.Direction = NetFwTypeLib.NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_IN;
+            firewallRule.Protocol = (int)NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP;
+            firewallRule.Direction = NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_IN;
             firewallRule.Enabled = true;
-            firewallRule.Action = NetFwTypeLib.NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
+            firewallRule.Action = NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
             // 0x7fffffff (NET_FW_PROFILE2_ALL) applies the rule to all firewall profiles.
-            firewallRule.Profiles = unchecked((int)0x7fffffff);
+            firewallRule.Profiles = 0x7fffffff;
 
             firewallPolicy.Rules.Add(firewallRule);
         }

@@ -78,7 +78,7 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.InstallFiles
       cancellationToken.ThrowIfCancellationRequested();
 
       // This value is computed before any files change and reported once the install completes.
-      Google.Play.Games.PackageManager.Exe.Ipc.InstallFilesStatusState.Types.FinalizeStatus finalizeStatus = GetFinalizeStatus(downloadConfig.LifecycleOperations?.InstallOperations,
+      InstallFilesStatusState.Types.FinalizeStatus finalizeStatus = GetFinalizeStatus(downloadConfig.LifecycleOperations?.InstallOperations,
           packageName);
 
       // The registry subkey is created before any file is moved, so it exists even if the commit

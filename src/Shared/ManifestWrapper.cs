@@ -149,7 +149,7 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.Shared
                     throw new SecurityException("File hash does not match manifest: " + fullPath);
                 }
 
-                ((Stream)fileStream).Position = 0;
+                fileStream.Position = 0;
                 return fileStream;
             }
         }

@@ -87,7 +87,7 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.Shared
             // Atomic test-and-set, so two threads racing on Create cannot both succeed.
             if (_commandStateTrackerCreated.GetAndSet(true))
             {
-                throw new System.InvalidOperationException("A command state tracker has already been created.");
+                throw new InvalidOperationException("A command state tracker has already been created.");
             }
         }
 
