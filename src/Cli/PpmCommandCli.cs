@@ -15,7 +15,7 @@ public sealed class PpmCommandCli : RootCommand {
     _pipeNameOption = new Option<string>("--pipeName", description: "The name of the named pipe.") { IsRequired = true };
     _logPathOption = new Option<string>("--logPath", description: "The path where PPM should locate the logs.") { IsRequired = true };
     _bssPathOption = new Option<string>("--bssPath", description: "Path where Service.exe is located.") { IsRequired = true };
-    _ppmCommandReceiveTimeoutMs = new Option<string>("--ppmCommandReceiveTimeoutMs", description: "The timeout in milliseconds to wait to receive the PPM command to execute.") { IsRequired = true };
+    _ppmCommandReceiveTimeoutMsOption = new Option<string>("--ppmCommandReceiveTimeoutMs", description: "The timeout in milliseconds to wait to receive the PPM command to execute.") { IsRequired = true };
     _crashpadPipeNameOption = new Option<string>("--crashpad-pipe-name", description: "The name of the crashpad handler pipe.") { IsRequired = true };
     _crashpadHandlerExePathOption = new Option<string>("--crashpad-handler-exe-path", description: "The path to the crashpad_handler.exe.") { IsRequired = true };
     _hpeVersionOption = new Option<string>("--hpe-version", description: "The version of the Battlestar client.") { IsRequired = true };
@@ -28,7 +28,7 @@ public sealed class PpmCommandCli : RootCommand {
     AddGlobalOption(_pipeNameOption);
     AddGlobalOption(_logPathOption);
     AddGlobalOption(_bssPathOption);
-    AddGlobalOption(_ppmCommandReceiveTimeoutMs);
+    AddGlobalOption(_ppmCommandReceiveTimeoutMsOption);
     AddGlobalOption(_crashpadPipeNameOption);
     AddGlobalOption(_crashpadHandlerExePathOption);
     AddGlobalOption(_hpeVersionOption);
@@ -81,7 +81,7 @@ public sealed class PpmCommandCli : RootCommand {
       return default;
     }
 
-    string? ppmCommandReceiveTimeoutMs = result.GetValueForOption(_ppmCommandReceiveTimeoutMs);
+    string? ppmCommandReceiveTimeoutMs = result.GetValueForOption(_ppmCommandReceiveTimeoutMsOption);
     if (ppmCommandReceiveTimeoutMs == null) {
       return default;
     }
@@ -136,7 +136,7 @@ public sealed class PpmCommandCli : RootCommand {
   private readonly Option<string> _pipeNameOption;
   private readonly Option<string> _logPathOption;
   private readonly Option<string> _bssPathOption;
-  private readonly Option<string> _ppmCommandReceiveTimeoutMs;
+  private readonly Option<string> _ppmCommandReceiveTimeoutMsOption;
   private readonly Option<string> _crashpadPipeNameOption;
   private readonly Option<string> _crashpadHandlerExePathOption;
   private readonly Option<string> _hpeVersionOption;

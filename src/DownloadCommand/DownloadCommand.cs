@@ -369,7 +369,7 @@ public sealed class DownloadCommand : IDownloadCommand
 
     private FileSystemStream InitializeFileStream(string filePath, DownloadContext context)
     {
-        var response = _fileSystem.FileStream.New(
+        var fileStream = _fileSystem.FileStream.New(
             filePath,
             context.FileMode,
             FileAccess.Write,
@@ -381,9 +381,9 @@ public sealed class DownloadCommand : IDownloadCommand
         if (context.StartOffset > 0 && context.FileMode == FileMode.Append)
         {
             _log.Info($"Resuming download. Seeking to offset {context.StartOffset}.");
-            response.Seek(context.StartOffset, SeekOrigin.Begin);
+            fileStream.Seek(context.StartOffset, SeekOrigin.Begin);
         }
 
-        return response;
+        return fileStream;
     }
 }

@@ -361,10 +361,9 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.InstallFiles
       }
 
       // Clean up extracted base directory
-      var tempPatchDir = PathHelpers.GetExtractedBasePath(libraryRoot, packageName, version);
-      if (_fileSystem.Directory.Exists(tempPatchDir))
+      if (_fileSystem.Directory.Exists(extractedBasePath))
       {
-        _fileSystem.Directory.Delete(tempPatchDir, true);
+        _fileSystem.Directory.Delete(extractedBasePath, true);
       }
     }
 

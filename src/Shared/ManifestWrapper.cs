@@ -73,7 +73,7 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.Shared
             string manifestPath = PathHelpers.GetWpkManifestPath(libraryRoot, packageName);
             string signaturePath = PathHelpers.GetWpkManifestSignaturePath(libraryRoot, packageName);
 
-            // Read signatureVerifyManifest file
+            // Read signature file
             byte[] signature = fileSystem.File.ReadAllBytes(signaturePath);
 
             // Entry paths are resolved against the install root, so manifest paths are expected to

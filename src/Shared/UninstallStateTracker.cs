@@ -32,12 +32,12 @@ public sealed class UninstallStateTracker : IUninstallStateTracker
     Require.True(completedOperations >= 0);
     // The range check on completed operations runs inside the mutation, against the committed
     // total, so it cannot use a stale total.
-    using (var state = _stateObservable.Mutate(out var s))
+    using (var mutation = _stateObservable.Mutate(out var state))
     {
       // Completed may equal the total but never exceed it; a value over the total throws from
       // inside the mutation scope.
-      Require.True(completedOperations <= s.TotalOperations);
-      s.CompletedOperations = completedOperations;
+      Require.True(completedOperations <= state.TotalOperations);
+      state.CompletedOperations = completedOperations;
     }
   }
 }
