@@ -180,8 +180,7 @@ public class Decompressor : IDecompressor
         finally
         {
             stopwatch.Stop();
-            var elapsed = stopwatch.ElapsedMilliseconds;
-            _log.Info($"Decompressed to '{destinationDirectory}'. Elapsed: {elapsed}ms. Success: {success}");
+            _log.Info($"Decompressed to '{destinationDirectory}'. Elapsed: {stopwatch.ElapsedMilliseconds}ms. Success: {success}");
             if (success)
             {
                 progressTracker.SetDecompressionComplete();

@@ -48,7 +48,7 @@ public sealed class DownloadCommand : IDownloadCommand
         if (response.StatusCode == HttpStatusCode.PartialContent)
         {
             // When you send a Range request, the server responds with a 206 Partial Content status code.
-            // In this case, the Content-Length header no longer refers to the whole file size â€” instead,
+            // In this case, the Content-Length header no longer refers to the whole file size - instead,
             // it refers to the size of the chunk being sent in the response.
             Int64? range = response.Content?.Headers?.ContentRange?.Length;
             // Content-Range header provides the entire file size
@@ -57,7 +57,7 @@ public sealed class DownloadCommand : IDownloadCommand
             {
                 // A 206 without a total length in Content-Range falls through to Content-Length,
                 // which is then the chunk size rather than the whole file.
-                return range.GetValueOrDefault();
+                return range.Value;
             }
         }
 
@@ -65,7 +65,7 @@ public sealed class DownloadCommand : IDownloadCommand
         Int64? length = response.Content?.Headers?.ContentLength;
         if (length.HasValue)
         {
-            return length.GetValueOrDefault();
+            return length.Value;
         }
 
         // Both progress percentages divide by this size, so a missing size must stop the download
@@ -171,9 +171,8 @@ public sealed class DownloadCommand : IDownloadCommand
         // starting at its own length, which may come back as 416.
         if (wpkSizeBytes.HasValue)
         {
-            Int64 bytesOnDisk = startOffset;
-            Int64 expectedSize = wpkSizeBytes.GetValueOrDefault();
-            if (bytesOnDisk == expectedSize)
+            Int64 expectedSize = wpkSizeBytes.Value;
+            if (startOffset == expectedSize)
             {
                 _log.Info($"WPK file is already fully downloaded. Skipping download.");
                 _progressTracker.SetDownloadMode(DownloadStatusState.Types.PpmDownloadMode.None);
@@ -182,7 +181,7 @@ public sealed class DownloadCommand : IDownloadCommand
             }
             // A file larger than the expected size cannot be resumed, so it throws instead of
             // overwriting.
-            if (bytesOnDisk > expectedSize)
+            if (startOffset > expectedSize)
             {
                 throw new DownloadOperationException(
                     $"Size of wpk on disk ({startOffset}) is bigger than size from request {wpkSizeBytes}");

@@ -260,8 +260,6 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.InstallFiles
         {
           string fileName = Path.GetFileName(filePath);
           string relativeFilePath = Path.Combine(relativeDir, fileName);
-          string sourceAbsolutePath = filePath;
-          string destAbsolutePath = Path.Combine(installPath, relativeFilePath);
 
           // Check if this file should be skipped
           if (!filesToSkip.Contains(relativeFilePath))
@@ -269,7 +267,7 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.InstallFiles
             // Relative paths are built with Path.Combine from an empty root, for example "" +
             // "bin" + "a.dll" gives "bin\a.dll". This is the same form as the native-normalized
             // skip entries, so the set lookup can match.
-            operations.Add(new UpsertOp(relativeFilePath, sourceAbsolutePath));
+            operations.Add(new UpsertOp(relativeFilePath, filePath));
           }
         }
 
@@ -406,7 +404,6 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.InstallFiles
             // File.Replace is used only when the destination exists and the plain move only when
             // it does not. Both branches leave the loop after one successful attempt.
             _fileSystem.File.Replace(srcFile, dstFile, null, ignoreMetadataErrors: true);
-            break;
           }
           else
           {
