@@ -185,7 +185,7 @@ public sealed class FinalizeInstallationCommand :
 
     private IRegistryKey GetAppliedOperationsRegKey(string packageName)
     {
-        string keyPath = $"Software\\Google\\Play Games\\Install\\{packageName}";
+        string keyPath = $"{RegistryOperations.RootRegKey}\\{packageName}";
         return _registry.CurrentUser.CreateSubKey(keyPath);
     }
 }

@@ -299,14 +299,14 @@ public sealed class InstallationPreparer : IInstallationPreparer
             _log.Warn($"Zucchini failed with exit code {exitCode}");
             // Exit code 6 is blamed on the installed source file and 7 on the target, so the
             // report names which manifest side is at fault.
-            if (exitCode == 6)
+            if (exitCode == (int)DeltaPatchingError.Types.ZucchiniExitCode.Failed)
             {
                 throw new InstallationIntegrityCheckException(
                     InstallationIntegrityCheckException.ManifestSource.Installed,
                     relativePath,
                     $"Zucchini reported {DeltaPatchingError.Types.ZucchiniExitCode.Failed}.");
             }
-            if (exitCode == 7)
+            if (exitCode == (int)DeltaPatchingError.Types.ZucchiniExitCode.CrcMismatch)
             {
                 throw new InstallationIntegrityCheckException(
                     InstallationIntegrityCheckException.ManifestSource.Target,
