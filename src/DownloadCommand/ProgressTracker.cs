@@ -41,9 +41,9 @@ public sealed class ProgressTracker : IProgressTracker
 
     private readonly Object _lock = new Object();
 
-    public ProgressTracker(ITimer clock, IStateTracker stateTracker)
+    public ProgressTracker(ITimer timer, IStateTracker stateTracker)
     {
-        _timer = clock;
+        _timer = timer;
         _downloadStateTracker = stateTracker.CreateDownloadStateTracker();
     }
 

@@ -19,7 +19,7 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.InstallFiles
 {
   public sealed class InstallFilesCommand : IInstallFilesCommand
   {
-    private static readonly Logger _log = Logger.ForEnclosingType(null);
+    private static readonly Logger _log = Logger.ForEnclosingType();
     
     /// <summary>
     /// These are the wait times between attempts. The array length sets the number of attempts,

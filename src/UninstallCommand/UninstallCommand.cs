@@ -21,7 +21,7 @@ namespace Google.Play.Games.PackageManager.Exe.Impl.UninstallCommand
     /// </summary>
     public sealed class UninstallCommand : IUninstallCommand
     {
-        private static readonly Logger _log = Logger.ForEnclosingType(clock: null);
+        private static readonly Logger _log = Logger.ForEnclosingType();
         private readonly IFileSystem _fileSystem;
         private readonly RegistryOperations _registryOperations;
         private readonly IThirdPartyProcessLauncher _processLauncher;
